@@ -120,7 +120,7 @@ namespace AgentWorker
             using (Entities dbContext = new Entities())
             {
                 // The output parameter is typed Guid? so the procedure may return no id.
-                var activityIdParam = new System.Data.Objects.ObjectParameter("ActivityId", typeof(Guid?));
+                var activityIdParam = new System.Data.Entity.Core.Objects.ObjectParameter("ActivityId", typeof(Guid?));
                 dbContext.StartJob(job.JobId, activityIdParam);
 
                 // A database NULL arrives as DBNull, not null, so both cases must be checked
