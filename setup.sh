@@ -7,7 +7,7 @@ if ! command -v mono >/dev/null || ! command -v faketime >/dev/null || ! ls /usr
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete postgresql faketime >/dev/null
 fi
 for project in stubs/WorkerHost stubs/SqlAzure tests/AgentWorker.Tests; do
-    [ -d "$project" ] && dotnet build -v q --nologo "$project"
+    dotnet build -v q --nologo "$project"
 done
 
 pg_ctlcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main start >/dev/null 2>&1 || true
