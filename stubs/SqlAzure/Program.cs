@@ -56,7 +56,7 @@ class Session(Stream stream, string postgresHost) : IDisposable
                     case 14: // transaction manager: begin, commit or rollback, with the descriptor in ENVCHANGE
                         r.BaseStream.Position = r.ReadInt32();
                         int request = r.ReadUInt16();
-                        Execute(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
+                        new NpgsqlCommand(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", db).ExecuteNonQuery();
                         byte[] descriptor = BitConverter.GetBytes(1L);
                         if (request == 5) EnvChange(8, descriptor, []);
                         else EnvChange((byte)(request == 7 ? 9 : 10), [], descriptor);
@@ -241,8 +241,6 @@ class Session(Stream stream, string postgresHost) : IDisposable
             });
         }
     }
-
-    void Execute(string sql) => new NpgsqlCommand(sql, db).ExecuteNonQuery();
 
     void BVarChar(string s)
     {

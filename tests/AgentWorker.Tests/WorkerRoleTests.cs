@@ -105,8 +105,9 @@ public class WorkerRoleTests
         };
         var output = new StringBuilder();
         using var host = Process.Start(start)!;
-        host.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-        host.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        DataReceivedEventHandler append = (_, e) => { lock (output) output.AppendLine(e.Data); };
+        host.OutputDataReceived += append;
+        host.ErrorDataReceived += append;
         host.BeginOutputReadLine();
         host.BeginErrorReadLine();
         var watch = Stopwatch.StartNew();
