@@ -18,7 +18,7 @@ DO $$ BEGIN CREATE ROLE sqlagent; EXCEPTION WHEN duplicate_object THEN END $$;
 ALTER ROLE sqlagent LOGIN CREATEDB PASSWORD 'sqlagent';
 CREATE DATABASE sqlazureagent OWNER sqlagent;
 SQL
-PGPASSWORD=sqlagent psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U sqlagent -d sqlazureagent -f 001_AgentWorkerModel/src/AgentModel.sql
+PGPASSWORD=sqlagent psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U sqlagent -d sqlazureagent -f AgentWorkerModel/src/AgentModel.sql
 
 dotnet stubs/SqlAzure/bin/Debug/net10.0/SqlAzure.dll 1433 &
 stand_in=$!
